@@ -34,8 +34,18 @@ namespace SelveVel {
             return File.Exists(path) ? File.ReadAllText(path) : null;
         }
 
-        private void Write(string name, string text) {
-            File.WriteAllText(Path.Combine(target, name), text);
+        private void AssertAsBeforeInstall() {
+            Assert.Equal("old", Read("old.txt"));
+            Assert.Null(Read("added.txt"));
+        }
+
+        // A second rollback or recovery must not undo what happened after the first one.
+        private void AssertRepeatChangesNothing(Action repeat) {
+            File.WriteAllText(Path.Combine(target, "old.txt"), "later");
+            File.WriteAllText(Path.Combine(target, "added.txt"), "later");
+            repeat();
+            Assert.Equal("later", Read("old.txt"));
+            Assert.Equal("later", Read("added.txt"));
         }
 
         private string[] Leftovers() {
@@ -71,14 +81,8 @@ namespace SelveVel {
                 StageBoth(transaction);
                 transaction.Deploy();
                 transaction.Rollback();
-                Assert.Equal("old", Read("old.txt"));
-                Assert.Null(Read("added.txt"));
-                // A second rollback must not undo what happened after the first one.
-                Write("old.txt", "later");
-                Write("added.txt", "later");
-                transaction.Rollback();
-                Assert.Equal("later", Read("old.txt"));
-                Assert.Equal("later", Read("added.txt"));
+                AssertAsBeforeInstall();
+                AssertRepeatChangesNothing(transaction.Rollback);
             }
             Assert.Empty(Leftovers());
         }
@@ -99,14 +103,8 @@ namespace SelveVel {
             Assert.Equal(new[] { 0, 1 }, seen);
             Assert.Equal(2, Leftovers().Length);
             DeploymentTransaction.RecoverPending(target);
-            Assert.Equal("old", Read("old.txt"));
-            Assert.Null(Read("added.txt"));
-            // A second recovery must find the install already handled.
-            Write("old.txt", "later");
-            Write("added.txt", "later");
-            DeploymentTransaction.RecoverPending(target);
-            Assert.Equal("later", Read("old.txt"));
-            Assert.Equal("later", Read("added.txt"));
+            AssertAsBeforeInstall();
+            AssertRepeatChangesNothing(() => DeploymentTransaction.RecoverPending(target));
         }
 
         [Fact]
