@@ -163,6 +163,14 @@ namespace SelveVel {
                     }
                 }
                 DurableText(Path.Combine(backup, "complete"), "recovered", false);
+                // Once recovered, the backup and its matching staging folder are removed so they do
+                // not pile up. The journal goes first, so a crash while deleting cannot replay it.
+                string staging = Path.Combine(parent, ".ZentaTra-stage-" + Path.GetFileName(backup).Substring(".ZentaTra-backup-".Length));
+                if (Directory.Exists(staging)) {
+                    Directory.Delete(staging, true);
+                }
+                File.Delete(journal);
+                Directory.Delete(backup, true);
             }
         }
 

@@ -104,6 +104,7 @@ namespace SelveVel {
             Assert.Equal(2, Leftovers().Length);
             DeploymentTransaction.RecoverPending(target);
             AssertAsBeforeInstall();
+            Assert.Empty(Leftovers());
             AssertRepeatChangesNothing(() => DeploymentTransaction.RecoverPending(target));
         }
 
