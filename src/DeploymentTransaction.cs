@@ -93,8 +93,7 @@ namespace SelveVel {
                 string name = applied[i];
                 string destination = Path.Combine(target, name);
                 if (replaced.Contains(name)) {
-                    string saved = Path.Combine(backup, name);
-                    RestoreFile(saved, destination);
+                    RestoreFile(Path.Combine(backup, name), destination);
                 } else if (File.Exists(destination)) {
                     File.Delete(destination);
                 }
